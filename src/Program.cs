@@ -38,13 +38,14 @@ namespace MediaEvravelRename {
                 }
             }
 
-            ReName(aryParameter[0]);
+            Environment.ExitCode = ReName(aryParameter[0]) ? 0 : 1;
         }
 
         private static bool ReName(string sPara)
         {
-            // Any exception skips the remaining file steps, but the main program is still started
-            // below.
+            // Any exception skips the remaining file steps and makes the result false, but the main
+            // program is still started below.
+            bool bResult = true;
             try
             {
                 string [] PreUpdate ;
@@ -106,17 +107,17 @@ namespace MediaEvravelRename {
             }
             catch (Exception)
             {
-
+                bResult = false;
             }
 
-            // If the executable is absent, nothing starts and the result is still true.
+            // If the executable is absent, nothing starts and the result is unchanged.
             if (File.Exists(Application.StartupPath + @"\Evravel.exe") == true) {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = Application.StartupPath + @"\Evravel.exe";
                 startInfo.Arguments = sPara;
                 Process.Start(startInfo);
             }
-            return (true);
+            return (bResult);
         }
     }
 }
