@@ -83,7 +83,7 @@ namespace MediaEvravelRename {
                     PreUpdate = Directory.GetFiles(rootDir);
                     foreach (string pre in PreUpdate)
                     {
-                        if (pre.Substring(pre.Length - 4, 4).ToString().ToLowerInvariant() == ".new")
+                        if (pre.Substring(pre.Length - 4, 4).ToLowerInvariant() == ".new")
                         {
                             // For example, "...\Images\Play.new" becomes "...\images\play.png".
                             // The whole path is lowercased.
